@@ -48,7 +48,9 @@ namespace DORMETRO.QSB4WindowsDesktop.Source.Utils
         public static MessageBoxResult Show(Window window, string messageBoxText, string caption, MessageBoxButton messageBoxButton, MessageBoxImage messageBoxImage)
         {
             IsOpen = true;
-            return MessageBox.Show(window, messageBoxText, caption, messageBoxButton, messageBoxImage);
+            var result = MessageBox.Show(window, messageBoxText, caption, messageBoxButton, messageBoxImage);
+            IsOpen = false;
+            return result;
         }
     }
 }
