@@ -252,7 +252,7 @@ namespace DORMETRO.Tests
             Assert.False(Utilities.WebUtils.CheckURL(closed));
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
