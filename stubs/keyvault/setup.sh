@@ -9,7 +9,9 @@ key="$here/cert/kv.localhost.key"
 
 if [ ! -f "$cert" ] || [ ! -f "$key" ]; then
   mkdir -p "$here/cert"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=kv.localhost" \
+  # A subject of its own each time: Mono's store files certificates by subject hash, so a new
+  # certificate under an old subject would be dropped with the old one.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/O=key vault stand-in $(date +%s)/CN=kv.localhost" \
     -keyout "$key" -out "$cert" \
     -addext "subjectAltName=DNS:kv.localhost,DNS:localhost,IP:127.0.0.1"
 fi
