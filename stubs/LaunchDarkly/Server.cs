@@ -48,14 +48,11 @@ namespace LaunchDarkly.Sdk.Server
 {
     public sealed class Configuration
     {
-        internal Configuration(string sdkKey, bool offline, ILogAdapter logAdapter)
+        internal Configuration(bool offline, ILogAdapter logAdapter)
         {
-            SdkKey = sdkKey;
             Offline = offline;
             LogAdapter = logAdapter;
         }
-
-        public string SdkKey { get; }
 
         public bool Offline { get; }
 
@@ -66,13 +63,14 @@ namespace LaunchDarkly.Sdk.Server
 
     public sealed class ConfigurationBuilder
     {
-        private readonly string _sdkKey;
         private bool _offline;
         private ILogAdapter _logAdapter = Logs.ToConsole;
 
+        /// <summary>
+        /// The SDK key is not kept: there is no flag service to send it to.
+        /// </summary>
         internal ConfigurationBuilder(string sdkKey)
         {
-            _sdkKey = sdkKey;
         }
 
         public ConfigurationBuilder Offline(bool offline)
@@ -87,7 +85,7 @@ namespace LaunchDarkly.Sdk.Server
             return this;
         }
 
-        public Configuration Build() => new Configuration(_sdkKey, _offline, _logAdapter);
+        public Configuration Build() => new Configuration(_offline, _logAdapter);
     }
 
     public sealed class LdClient : ILdClient
