@@ -229,12 +229,19 @@ namespace DORMETRO.Tests
                 listener.Start();
                 var server = new Thread(() =>
                 {
-                    for (var i = 0; i < 4; i++)
+                    try
                     {
-                        var context = listener.GetContext();
-                        var body = Encoding.UTF8.GetBytes("<html>" + context.Request.Url.AbsolutePath + "</html>");
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
+                        for (var i = 0; i < 4; i++)
+                        {
+                            var context = listener.GetContext();
+                            var body = Encoding.UTF8.GetBytes("<html>" + context.Request.Url.AbsolutePath + "</html>");
+                            context.Response.OutputStream.Write(body, 0, body.Length);
+                            context.Response.Close();
+                        }
+                    }
+                    catch (Exception) when (!listener.IsListening)
+                    {
+                        // the test stopped the listener before all requests came
                     }
                 }) { IsBackground = true };
                 server.Start();
