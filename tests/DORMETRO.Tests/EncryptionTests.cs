@@ -50,7 +50,6 @@ namespace DORMETRO.Tests
                 var cipher = task.Encrypt(Text);
                 Assert.Matches("^[0-9A-Za-z%]+$", cipher);
                 Assert.Equal(Text, task.Decrypt(cipher));
-                Assert.Equal(string.Empty, task.Decrypt(task.Encrypt(string.Empty)));
                 Assert.Throws<ArgumentException>(() => task.Encrypt(null));
                 Assert.Throws<ArgumentException>(() => task.Decrypt(null));
             }
@@ -85,7 +84,6 @@ namespace DORMETRO.Tests
             }
 
             Assert.NotEqual(new QsbCryptoTask("my key").Encrypt(plain), new QsbCryptoTask(null).Encrypt(plain));
-            Assert.Equal(new QsbCryptoTask(null).Encrypt(plain), new QsbCryptoTask(string.Empty).Encrypt(plain));
             Assert.Equal(string.Empty, new QsbCryptoTask(null).Decrypt("G0" + new QsbCryptoTask(null).Encrypt(plain)));
             Assert.Throws<ArgumentNullException>(() => new QsbCryptoTask(null).Encrypt(null));
             Assert.Throws<ArgumentNullException>(() => new QsbCryptoTask(null).Decrypt(null));

@@ -11,32 +11,29 @@ namespace DORMETRO.QSB4WindowsDesktop.Security
         };
 
         /// <summary>
-        /// Looks through the uninstall entries of the machine and of the user for DW Agent.
+        /// Looks through the machine's uninstall entries for DW Agent.
         /// </summary>
         /// <param name="uninstallRegKey">The registry key of the entry found, else null</param>
         public static bool IsInstalled(out string uninstallRegKey)
         {
-            foreach (var root in new[] { Registry.LocalMachine, Registry.CurrentUser })
+            foreach (var keyName in UninstallKeys)
             {
-                foreach (var keyName in UninstallKeys)
+                using (var uninstall = Registry.LocalMachine.OpenSubKey(keyName))
                 {
-                    using (var uninstall = root.OpenSubKey(keyName))
+                    if (uninstall == null)
                     {
-                        if (uninstall == null)
-                        {
-                            continue;
-                        }
+                        continue;
+                    }
 
-                        foreach (var entryName in uninstall.GetSubKeyNames())
+                    foreach (var entryName in uninstall.GetSubKeyNames())
+                    {
+                        using (var entry = uninstall.OpenSubKey(entryName))
                         {
-                            using (var entry = uninstall.OpenSubKey(entryName))
+                            var displayName = entry?.GetValue("DisplayName") as string;
+                            if (displayName != null && displayName.Replace(" ", string.Empty).IndexOf("DWAgent", System.StringComparison.OrdinalIgnoreCase) >= 0)
                             {
-                                var displayName = entry?.GetValue("DisplayName") as string;
-                                if (displayName != null && displayName.Replace(" ", string.Empty).IndexOf("DWAgent", System.StringComparison.OrdinalIgnoreCase) >= 0)
-                                {
-                                    uninstallRegKey = entry.Name;
-                                    return true;
-                                }
+                                uninstallRegKey = entry.Name;
+                                return true;
                             }
                         }
                     }
