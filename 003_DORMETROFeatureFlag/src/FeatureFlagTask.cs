@@ -187,7 +187,7 @@ namespace DORMETRO.FeatureFlag
                     // The default is handed to the client only if it parses as JSON; otherwise the
                     // client gets null and the raw default is returned after a null result.
                     System.Text.Json.JsonDocument.Parse(defaultValue);
-                    ldDefaultValue = LaunchDarkly.Sdk.LdValue.Of(defaultValue);
+                    ldDefaultValue = LaunchDarkly.Sdk.LdValue.Parse(defaultValue);
                 }
                 catch
                 {

@@ -79,23 +79,31 @@ namespace LaunchDarkly.Sdk
     }
 
     /// <summary>
-    /// A JSON value: null, or a string.
+    /// A JSON value: null, a string, or a parsed JSON text.
     /// </summary>
     public struct LdValue
     {
-        private readonly string _string;
+        private readonly string _json;
 
-        private LdValue(string value)
+        private LdValue(string json)
         {
-            _string = value;
+            _json = json;
         }
 
         public static LdValue Null => default;
 
-        public static LdValue Of(string value) => new LdValue(value);
+        public static LdValue Of(string value) => value == null ? Null : new LdValue(System.Text.Json.JsonSerializer.Serialize(value));
 
-        public bool IsNull => _string == null;
+        public static LdValue Parse(string json)
+        {
+            using (System.Text.Json.JsonDocument.Parse(json))
+            {
+                return new LdValue(json);
+            }
+        }
 
-        public string ToJsonString() => IsNull ? "null" : System.Text.Json.JsonSerializer.Serialize(_string);
+        public bool IsNull => _json == null;
+
+        public string ToJsonString() => _json ?? "null";
     }
 }

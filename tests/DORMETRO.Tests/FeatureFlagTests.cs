@@ -165,8 +165,8 @@ namespace DORMETRO.Tests
             var client = InitOnline();
             var task = FeatureFlagManagerBase._flagTask;
 
-            Assert.Equal(LdValue.Of("{\"a\":1}").ToJsonString(), task.GetFlagJsonVariation("json", null, "{\"a\":1}"));
-            Assert.Equal(LdValue.Of("{\"a\":1}"), client.Asked.Last().Default);
+            Assert.Equal("{\"a\":1}", task.GetFlagJsonVariation("json", null, "{\"a\":1}"));
+            Assert.Equal(LdValue.Parse("{\"a\":1}"), client.Asked.Last().Default);
 
             Assert.Equal("not json", task.GetFlagJsonVariation("json", null, "not json"));
             Assert.Equal(LdValue.Null, client.Asked.Last().Default);
