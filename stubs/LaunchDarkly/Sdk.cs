@@ -79,7 +79,7 @@ namespace LaunchDarkly.Sdk
     }
 
     /// <summary>
-    /// A JSON value: null, a string, or a parsed JSON text.
+    /// A JSON value: null, or a parsed JSON text.
     /// </summary>
     public struct LdValue
     {
@@ -91,8 +91,6 @@ namespace LaunchDarkly.Sdk
         }
 
         public static LdValue Null => default;
-
-        public static LdValue Of(string value) => value == null ? Null : new LdValue(System.Text.Json.JsonSerializer.Serialize(value));
 
         public static LdValue Parse(string json)
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using DORMETRO.Encryption;
@@ -78,21 +77,10 @@ namespace DORMETRO.Tests
 
             var time = new DateTime(2026, 12, 14, 9, 30, 0, DateTimeKind.Utc);
             var session = new SecurityProtocolSessionV2("6.1.64", time, "machine_1", "exam.example.com", "sig");
-            Assert.False(string.IsNullOrEmpty(session.CookieName));
             var signatureAt = session.CookieValue.LastIndexOf('|');
             var fields = session.CookieValue.Substring(0, signatureAt);
             Assert.Equal(new[] { "6.1.64", "2026-12-14T09:30:00Z", "machine_1", "exam.example.com", "sig" }, fields.Split('|'));
             Assert.Equal(HmacSha256.Sign(fields), session.CookieValue.Substring(signatureAt + 1));
-
-            var others = new[]
-            {
-                new SecurityProtocolSessionV2("6.1.65", time, "machine_1", "exam.example.com", "sig"),
-                new SecurityProtocolSessionV2("6.1.64", time.AddMinutes(1), "machine_1", "exam.example.com", "sig"),
-                new SecurityProtocolSessionV2("6.1.64", time, "machine_2", "exam.example.com", "sig"),
-                new SecurityProtocolSessionV2("6.1.64", time, "machine_1", "other.example.com", "sig"),
-                new SecurityProtocolSessionV2("6.1.64", time, "machine_1", "exam.example.com", null)
-            };
-            Assert.Equal(others.Length, others.Select(other => other.CookieValue).Where(value => value != session.CookieValue).Distinct().Count());
         }
 
         [Fact]

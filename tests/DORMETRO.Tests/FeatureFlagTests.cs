@@ -175,7 +175,7 @@ namespace DORMETRO.Tests
             Assert.Equal("{\"a\":1}", task.GetFlagJsonVariation("json", null, "{\"a\":1}"));
             Assert.Equal(LdValue.Null, client.Asked.Last().Default);
 
-            client.Answers["json"] = LdValue.Of("x");
+            client.Answers["json"] = LdValue.Parse("\"x\"");
             Assert.Equal("\"x\"", task.GetFlagJsonVariation("json", null, "{\"a\":1}"));
         }
 
@@ -203,7 +203,7 @@ namespace DORMETRO.Tests
             client.Answers["b"] = true;
             client.Answers["i"] = 4;
             client.Answers["s"] = "text";
-            client.Answers["j"] = LdValue.Of("v");
+            client.Answers["j"] = LdValue.Parse("\"v\"");
             var seen = new List<object>();
             task.RegisterForFlagBooleanUpdates("b", false, value => seen.Add(value));
             task.RegisterForFlagIntUpdates("i", value => seen.Add(value));
