@@ -122,7 +122,10 @@ namespace DORMETRO.Encryption
 				throw new ArgumentException("The specified salt size is smaller than 8 bytes");
 			}
 
-			return new Rfc2898DeriveBytes(password, initializationVector, Iterations).GetBytes(PseudoRandomKeyBytes);
+			using (var deriveBytes = new Rfc2898DeriveBytes(password, initializationVector, Iterations))
+			{
+				return deriveBytes.GetBytes(PseudoRandomKeyBytes);
+			}
 		}
 
 	}

@@ -3,7 +3,7 @@ using Azure.Security.KeyVault.Secrets;
 using Microsoft.IdentityModel.Tokens;
 using DORMETRO.Utilities;
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -11,7 +11,7 @@ namespace DORMETRO.Encryption
 {
 	public static class AzureKeyVault
 	{
-		private static Dictionary<string, (string, DateTime)> _cache = new Dictionary<string, (string, DateTime)>();
+		private static ConcurrentDictionary<string, (string, DateTime)> _cache = new ConcurrentDictionary<string, (string, DateTime)>();
 
 		public static RSACryptoServiceProvider GetRsaCryptoServiceProviderUsingKeyContainerName(string keyContainerName)
 		{
@@ -26,7 +26,7 @@ namespace DORMETRO.Encryption
 
 				var secretValue = secretClient.GetSecret(secretName).Value.Value;
 
-				var document = JsonDocument.Parse(secretValue);
+				using var document = JsonDocument.Parse(secretValue);
 				var root = document.RootElement;
 
 				var nowEpoch = DateTimeOffset.UtcNow.ToUnixTimeSeconds();

@@ -45,7 +45,7 @@ namespace DORMETRO.Encryption
                 throw new ArgumentException("Parameters cannot be null", nameof(plainText));
             }
 
-            _key = _key ?? KeyForNonUnicodeEncryption;
+            var key = _key ?? KeyForNonUnicodeEncryption;
             /* THE ASCII-CODE GENERATOR FUNCTION */
 
             var buffer = new byte[(Padding + plainText.Length + Padding + 1) * 3];
@@ -86,12 +86,12 @@ namespace DORMETRO.Encryption
 
             var strRetVal = new StringBuilder("", (plainText.Length + 2 * Padding) * 3);
 
-            if ((bufNdx >= 4) && (_key.Length >= 2))
+            if ((bufNdx >= 4) && (key.Length >= 2))
             {
                 /* ENCRYPT THE BUFFER WITH SECRET KEY */
 
                 int keyNdx = 0;
-                byte keyByte = (byte)_key[keyNdx];
+                byte keyByte = (byte)key[keyNdx];
                 byte lastKeyOut = 32;
                 int offset = 0;
 
@@ -101,8 +101,8 @@ namespace DORMETRO.Encryption
                     byte crypt = (byte)(buffer[ndx] ^ (keyByte & lastKeyOut));
                     strRetVal.Append(WriteCipherChar(crypt));
                     lastKeyOut = (byte)(buffer[ndx] | offset);
-                    keyNdx %= _key.Length - 1;
-                    keyByte = (byte)_key[++keyNdx];
+                    keyNdx %= key.Length - 1;
+                    keyByte = (byte)key[++keyNdx];
                 }
             }
 
@@ -123,15 +123,15 @@ namespace DORMETRO.Encryption
                 throw new ArgumentException("Parameter cannot be null or empty", nameof(cipherText));
             }
 
-            _key = _key ?? KeyForNonUnicodeEncryption;
+            var key = _key ?? KeyForNonUnicodeEncryption;
             var plainText = new StringBuilder("", cipherText.Length);
 
-            if ((cipherText.Length >= 4) && (_key.Length >= 2))
+            if ((cipherText.Length >= 4) && (key.Length >= 2))
             {
                 var buffer = new byte[cipherText.Length + 1];
 
                 int keyNdx = 0;
-                byte keyByte = (byte)_key[keyNdx];
+                byte keyByte = (byte)key[keyNdx];
                 byte lastKeyOut = 32;
                 int bufNdx = 0;
 
@@ -141,9 +141,9 @@ namespace DORMETRO.Encryption
                     byte crypt = (byte)(ReadCipherChar(cipherText, ref cndx) ^ (keyByte & lastKeyOut));
                     buffer[bufNdx - 1] = crypt;
                     lastKeyOut = (byte)(crypt | bufNdx);
-                    keyNdx %= _key.Length - 1;
+                    keyNdx %= key.Length - 1;
                     ++keyNdx;
-                    keyByte = (byte)_key[keyNdx];
+                    keyByte = (byte)key[keyNdx];
                 }
 
                 buffer[bufNdx] = 0;
@@ -184,7 +184,7 @@ namespace DORMETRO.Encryption
                 throw new ArgumentException("plainText");
             }
 
-            _key = _key ?? KeyForUnicodeEncryption;
+            var key = _key ?? KeyForUnicodeEncryption;
 
             /* 
 			 * NOTE: To Enhance Crptographic Strength Of The Resultant Encrypted Cipher And 
@@ -195,7 +195,7 @@ namespace DORMETRO.Encryption
 
             string cryptString = QmlCryptoTask.GenerateRandomString(8) + plainText;
 
-            int keyLen = _key.Length;
+            int keyLen = key.Length;
             int cryptLen = cryptString.Length;
 
             int keyNdx = 0; // The index to track the cipher key
@@ -208,7 +208,7 @@ namespace DORMETRO.Encryption
                 // Foolproof the encryption key to make sure the cipher is always
                 // nonzero and is the region [0x0000, 0xFFF7]
 
-                char cipher = (char)(_key[keyNdx] & lastKeyOut);
+                char cipher = (char)(key[keyNdx] & lastKeyOut);
                 char crypted = (char)(cryptString[ndx] ^ cipher);
 
                 if ((crypted == QmlCryptoTask.ZeroChar) || (crypted >= QmlCryptoTask.LastValid))
@@ -241,9 +241,9 @@ namespace DORMETRO.Encryption
                 throw new ArgumentException("cipherText");
             }
 
-            _key = _key ?? KeyForUnicodeEncryption;
+            var key = _key ?? KeyForUnicodeEncryption;
 
-            int keyLen = _key.Length;
+            int keyLen = key.Length;
             int cipherLen = cipherText.Length;
             int keyNdx = 0;
 
@@ -261,7 +261,7 @@ namespace DORMETRO.Encryption
                 // Foolproof the encryption key to make sure the cipher is always
                 // nonzero and is the region [0x0000, 0xFFF7]
 
-                char cipher = (char)(_key[keyNdx] & lastKeyOut);
+                char cipher = (char)(key[keyNdx] & lastKeyOut);
                 char decrypted = (char)(cipherText[ndx] ^ cipher);
 
                 if ((decrypted == QmlCryptoTask.ZeroChar) || (decrypted >= QmlCryptoTask.LastValid && decrypted != chrReplacementChar))

@@ -121,15 +121,15 @@ namespace DORMETRO.Encryption
                 throw new FileNotFoundException("The specified file does not exist");
             }
 
-            string tmpPath = path + ".tmp";
-            File.Move(path, tmpPath);
-
-            var aesProvider = new AesCryptoServiceProvider();
+            using var aesProvider = new AesCryptoServiceProvider();
             aesProvider.GenerateIV();
             aesProvider.GenerateKey();
 
             encryptedAesIV = _rsaEncryptTask.Encrypt(Convert.ToBase64String(aesProvider.IV));
             encryptedAesKey = _rsaEncryptTask.Encrypt(Convert.ToBase64String(aesProvider.Key));
+
+            string tmpPath = path + ".tmp";
+            File.Move(path, tmpPath);
 
             using (ICryptoTransform encryptor = aesProvider.CreateEncryptor())
             using (var fsEncrypted = new FileStream(path, FileMode.Create))
@@ -161,12 +161,12 @@ namespace DORMETRO.Encryption
                 throw new FileNotFoundException("The specified file does not exist");
             }
 
-            string tmpPath = path + ".tmp";
-            File.Move(path, tmpPath);
-
-            var aesProvider = new AesCryptoServiceProvider();
+            using var aesProvider = new AesCryptoServiceProvider();
             aesProvider.IV = Convert.FromBase64String(_rsaEncryptTask.Decrypt(encryptedAesIV));
             aesProvider.Key = Convert.FromBase64String(_rsaEncryptTask.Decrypt(encryptedAesKey));
+
+            string tmpPath = path + ".tmp";
+            File.Move(path, tmpPath);
 
             using (ICryptoTransform decryptor = aesProvider.CreateDecryptor())
             using (var fsDecrypted = new FileStream(path, FileMode.Create))
@@ -181,7 +181,7 @@ namespace DORMETRO.Encryption
 
         private static string GetRandomString(int lengthInBytes)
         {
-            var rngService = new RNGCryptoServiceProvider();
+            using var rngService = new RNGCryptoServiceProvider();
             byte[] bytes = new byte[lengthInBytes];
             rngService.GetBytes(bytes);
 

@@ -65,6 +65,9 @@ namespace DORMETRO.Tests
             var cipher = new QmlCryptoTask().EncryptUnicode(question + " trailing text");
             Assert.DoesNotContain("<QUESTION", cipher);
             Assert.Equal(question, new QmlCryptoTask().DecryptUnicode(cipher));
+            var usedForBoth = new QmlCryptoTask();
+            usedForBoth.Encrypt(Text);
+            Assert.Equal(question, new QmlCryptoTask().DecryptUnicode(usedForBoth.EncryptUnicode(question)));
 
             Assert.Equal(question, new QmlCryptoTask().DecryptUnicode(question));
             Assert.Throws<ArgumentException>(() => new QmlCryptoTask().EncryptUnicode(null));
@@ -200,6 +203,13 @@ namespace DORMETRO.Tests
                 task.EncryptFile(path, out var iv, out var key);
                 Assert.NotEqual(content, File.ReadAllBytes(path));
                 Assert.False(File.Exists(path + ".tmp"));
+
+                using (var other = new RSACryptoServiceProvider(2048))
+                {
+                    var wrongKey = new RsaWithAesCryptoTask(new RsaCryptoTask(new RsaKey("other", other.ToXml(true))));
+                    Assert.ThrowsAny<CryptographicException>(() => wrongKey.DecryptFile(path, iv, key));
+                    Assert.True(File.Exists(path));
+                }
 
                 task.DecryptFile(path, iv, key);
                 Assert.Equal(content, File.ReadAllBytes(path));
