@@ -146,9 +146,9 @@ namespace DORMETRO.Utilities
                 webRequest.GetResponse().Close();
                 retVal = true;
             }
-            catch (WebException)
+            catch (WebException ex)
             {
-                //Dont need to do anything
+                ex.Response?.Close();
             }
             return retVal;
         }

@@ -114,6 +114,8 @@ namespace DORMETRO.Tests
             Assert.Equal(new DateTime(2024, 1, 15, 6, 0, 0), zoned.LocalDateTime);
             zoned.LocalDateTime = new DateTime(2024, 7, 1, 8, 0, 0);
             Assert.Equal(new DateTime(2024, 7, 1, 12, 0, 0), zoned.UtcDateTime);
+            zoned.LocalDateTime = new DateTime(2024, 7, 1, 9, 0, 0, DateTimeKind.Local);
+            Assert.Equal(new DateTime(2024, 7, 1, 13, 0, 0), zoned.UtcDateTime);
         }
 
         [Fact]

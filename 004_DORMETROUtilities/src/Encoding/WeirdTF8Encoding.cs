@@ -58,8 +58,20 @@ namespace DORMETRO.Utilities.Encoding
             // Convert to byte array using Unicode (Default .NET string encoding is UTF-16LE)
             var utf16 = Encoding.Unicode.GetBytes(obj.ToString());
 
+            // Get CodePage encoding else register it and get it
+            Encoding cp;
+            try
+            {
+                cp = Encoding.GetEncoding(CodePage);
+            }
+            catch
+            {
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                cp = Encoding.GetEncoding(CodePage);
+            }
+
             // Convert the obscure UTF-16 representation of UTF-8 to actual UTF-8
-            var utf8 = Encoding.Convert(Encoding.Unicode, Encoding.GetEncoding(CodePage), utf16); // Pretend it's UTF-16
+            var utf8 = Encoding.Convert(Encoding.Unicode, cp, utf16); // Pretend it's UTF-16
 
             // Convert bytes back to normal string
             return Encoding.UTF8.GetString(utf8);

@@ -158,7 +158,7 @@ namespace DORMETRO.Utilities.Timezones
 
             set
             {
-                this.UtcDateTime = TimeZoneInfo.ConvertTimeToUtc(value, this.TimeZone);
+                this.UtcDateTime = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(value, DateTimeKind.Unspecified), this.TimeZone);
             }
         }
 

@@ -80,8 +80,9 @@ namespace DORMETRO.Utilities.Web
                     return true;
                 }
             }
-            catch (WebException)
+            catch (WebException ex)
             {
+                ex.Response?.Close();
                 return false;
             }
         }
