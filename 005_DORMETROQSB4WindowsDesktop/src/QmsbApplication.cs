@@ -120,8 +120,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 			}
 
 			var namesOnly = allRunningProcesses
-				                .Where( name => fpl.forbiddenProcesses.ContainsKey( name.ToLower()))
-				                .Select( name => fpl.forbiddenProcesses[ name.ToLower()])
+				                .Select( name => fpl.forbiddenProcesses.ContainsKey( name.ToLower()) ? fpl.forbiddenProcesses[ name.ToLower()] : name)
 				                .ToList();
 
 			if (allowTaskManager)
@@ -199,7 +198,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 
 		private Boolean ContainsIgnoreCase(String source, String value)
 		{
-			return source.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
+			return source?.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
 		}
 
 		public static async Task ClearBrowserDataAsync(CoreWebView2 browser)
@@ -226,7 +225,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 			var success = SetWindowDisplayAffinity(windowHandle, WDA_MONITOR);
 			if ( !success)
 			{
-				var error = GetLastError();
+				var error = Marshal.GetLastWin32Error();
 				ApplicationLog.LogError($"SetWindowDisplayAffinity: {success}, GetLastError {error}", new Exception("SetWindowDisplayAffinity"));
 				MessageBoxWrapper.Show( Properties.Resources.MessageBox_DisplayAffinity, Properties.Resources.MessageBox_General_Caption, MessageBoxButton.OK,
 				                       MessageBoxImage.Error);

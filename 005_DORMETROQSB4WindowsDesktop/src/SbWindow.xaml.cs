@@ -46,7 +46,7 @@ namespace DORMETRO.QSB4WindowsDesktop
             WindowId = windowId;
             Uri = uri;
             IsSbWindowFocused = true;
-            if (uri.AbsolutePath.EndsWith(".pdf"))
+            if (uri.AbsolutePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
             {
                 IsPdf = true;
                 QmsbApplication.Instance.hadPdfOpen = true;

@@ -44,6 +44,7 @@ namespace DORMETRO.Tests
             var unclosed = Assert.Throws<ParseException>(() => new ParamParser("title='open").Parse());
             Assert.Equal(11, unclosed.Index);
 
+            Assert.Equal(string.Empty, new ParamParser("width=5 title= ").Parse()["title"].StringValue);
             Assert.Empty(new ParamParser(" ").Parse());
             Assert.Empty(new ParamParser(null).Parse());
         }
@@ -99,6 +100,7 @@ namespace DORMETRO.Tests
 
             var forbidden = new ForbiddenProcessList().forbiddenProcesses;
             Assert.Equal("AnyDesk", forbidden["anydesk"]);
+            Assert.Equal("Powershell", forbidden["powershell"]);
             Assert.False(forbidden.ContainsKey("AnyDesk"));
             Assert.False(forbidden.ContainsKey("notepad"));
         }

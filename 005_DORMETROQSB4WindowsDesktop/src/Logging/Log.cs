@@ -107,8 +107,15 @@ namespace DORMETRO.QSB4WindowsDesktop.Logging
                 {
                     var fileInfo = dateTimePidFileInfo[dtp];
                     Logging.LogInfo("Deleting old log file " + fileInfo.Name);
-                    fileInfo.Delete();
-                    deletedAny = true;
+                    try
+                    {
+                        fileInfo.Delete();
+                        deletedAny = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        Logging.LogWarning("Could not delete old log file " + fileInfo.Name + ": " + ex.Message);
+                    }
                 }
             }
 

@@ -73,7 +73,7 @@ namespace DORMETRO.QSB4WindowsDesktop.Parsing
         {
             var start = _index;
             while (!Finished && CurrentChar != '=') _index++;
-            var key = new string(_chars, start, _index - start);
+            var key = new string(_chars, start, _index - start).TrimEnd();
             // An empty key means the text ran out or the cursor sits on '=', so Parse stops
             // instead of looping.
             if (key.Length == 0) return null;
@@ -82,9 +82,8 @@ namespace DORMETRO.QSB4WindowsDesktop.Parsing
 
         private ParamValue ParseValue()
         {
-            // Only reached when not finished, because the key loop stops on '=' and ParseEquals
-            // consumed it; a trailing "k=" ends here with CurrentChar out of range.
-            if (CurrentChar == '"' || CurrentChar == '\'') return ParseStringValue();
+            // A trailing "k=" ends here with nothing left and gives an empty value.
+            if (!Finished && (CurrentChar == '"' || CurrentChar == '\'')) return ParseStringValue();
             var start = _index;
             while (!Finished && !char.IsWhiteSpace(CurrentChar)) _index++;
             return new ParamValue(new string(_chars, start, _index - start));

@@ -170,7 +170,7 @@ namespace DORMETRO.QSB4WindowsDesktop.Source.Utils
             ["phtray"] = "Proxy Host",
             ["pkey_pro"] = "Printkey-Pro",
             ["pmview"] = "Prnview Pro",
-            ["powershell "] = "Powershell",
+            ["powershell"] = "Powershell",
             ["presentationlauncher"] = "Yealink Wireless Presentation Pod",
             ["print!"] = "Print",
             ["printscreen"] = "Gadwin Print Screen",
