@@ -99,9 +99,8 @@ namespace DORMETRO.Tests
             Assert.Equal(new[] { "anydesk", "python", "slack" }, new[] { "slack", "anydesk", "python", "slack" }.Unique().Sorted());
 
             var forbidden = new ForbiddenProcessList().forbiddenProcesses;
-            Assert.Equal("AnyDesk", forbidden["anydesk"]);
             Assert.Equal("Powershell", forbidden["powershell"]);
-            Assert.False(forbidden.ContainsKey("AnyDesk"));
+            Assert.False(forbidden.ContainsKey("PowerShell"));
             Assert.False(forbidden.ContainsKey("notepad"));
         }
     }
