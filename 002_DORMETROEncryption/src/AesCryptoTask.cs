@@ -117,7 +117,7 @@ namespace DORMETRO.Encryption
 
 			byte[] initializationVector = GetInitializationVector(saltWithInitializationVector);
 
-			if (initializationVector.Length < Iterations * Iterations * 2)
+			if (initializationVector.Length < 8)
 			{
 				throw new ArgumentException("The specified salt size is smaller than 8 bytes");
 			}

@@ -41,12 +41,12 @@ namespace DORMETRO.Encryption
 
 			foreach (char ch in plainText)
 			{
-				if ((ch & 49152) != 0)
+				if ((ch & 0xC000) != 0)
 				{
 					buffer[bufNdx++] = (byte)(((ushort)(ch >> 14) & 3) | 128);
 				}
 
-				if ((ch & 65408) != 0)
+				if ((ch & 0xFF80) != 0)
 				{
 					buffer[bufNdx++] = (byte)(((ushort)(ch >> 7) & 127) | 128);
 				}

@@ -16,7 +16,7 @@ namespace DORMETRO.Encryption
         private const char ZeroChar = '\x0000';
         private const char StartChar = '\xAAAA';
         private const char LastValid = '\xFFF8';
-		private const char chrReplacementChar = '\uFFFD';
+		private const char ReplacementChar = '\uFFFD';
         private string _key;
 
         private const string KeyForUnicodeEncryption = "UNICODE_KEY_PLACEHOLDER";
@@ -61,12 +61,12 @@ namespace DORMETRO.Encryption
 
             foreach (char ch in plainText)
             {
-                if ((ch & 49152) != 0)
+                if ((ch & 0xC000) != 0)
                 {
                     buffer[bufNdx++] = (byte)(((ushort)(ch >> 14) & 3) | 128);
                 }
 
-                if ((ch & 65408) != 0)
+                if ((ch & 0xFF80) != 0)
                 {
                     buffer[bufNdx++] = (byte)(((ushort)(ch >> 7) & 127) | 128);
                 }
@@ -199,7 +199,7 @@ namespace DORMETRO.Encryption
             int cryptLen = cryptString.Length;
 
             int keyNdx = 0; // The index to track the cipher key
-            char lastKeyOut = '\xAAAA'; // The last cipher key used
+            char lastKeyOut = StartChar; // The last cipher key used
 
             var cipherBlock = new StringBuilder("", cryptLen);
 
@@ -252,7 +252,7 @@ namespace DORMETRO.Encryption
                 return cipherText;
             }
 
-            char lastKeyOut = '\xAAAA'; // The last cipher key used 
+            char lastKeyOut = StartChar; // The last cipher key used 
 
             var plainText = new StringBuilder("", cipherLen);
 
@@ -264,7 +264,7 @@ namespace DORMETRO.Encryption
                 char cipher = (char)(key[keyNdx] & lastKeyOut);
                 char decrypted = (char)(cipherText[ndx] ^ cipher);
 
-                if ((decrypted == QmlCryptoTask.ZeroChar) || (decrypted >= QmlCryptoTask.LastValid && decrypted != chrReplacementChar))
+                if ((decrypted == QmlCryptoTask.ZeroChar) || (decrypted >= QmlCryptoTask.LastValid && decrypted != ReplacementChar))
                 {
                     plainText.Append(cipherText[ndx]);
                 }
