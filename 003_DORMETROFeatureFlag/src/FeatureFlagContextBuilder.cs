@@ -10,7 +10,7 @@ namespace DORMETRO.FeatureFlag
     /// </summary>
     public class FeatureFlagContextBuilder
     {
-        private string _contexKey; 
+        private string _contextKey; 
         private Dictionary<string, object> _rules;
         private readonly string[] _privateProperties = { ContextRules.RuleUsername.GetRuleName(), ContextRules.RuleEmail.GetRuleName() };
 
@@ -144,7 +144,7 @@ namespace DORMETRO.FeatureFlag
         /// </summary>
         public FeatureFlagContextBuilder WithUniqueID(string? customUniqueId = null)
         {
-            _contexKey = customUniqueId ?? Guid.NewGuid().ToString().Replace("-", "");
+            _contextKey = customUniqueId ?? Guid.NewGuid().ToString().Replace("-", "");
             return this;
         }
 
@@ -153,7 +153,7 @@ namespace DORMETRO.FeatureFlag
             // Username and email are marked private so their values are not sent back in analytics
             // events.
             var ctx = Context
-                .Builder(_contexKey)
+                .Builder(_contextKey)
                 .Kind(ContextKind.Of("user"))
                 .Private(_privateProperties);
 

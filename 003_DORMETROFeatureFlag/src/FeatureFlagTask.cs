@@ -49,13 +49,12 @@ namespace DORMETRO.FeatureFlag
             {
                 if (_singletonLdClient != null) { return; }
 
-                Logger logger = null!;
                 var sw = new Stopwatch();
                 sw.Start();
 
                 // Console logging is used unless a logger factory is given.
                 var logAdapter = Logs.ToConsole;
-                logger = logAdapter.Logger(nameof(FeatureFlagTask) + " console logger");
+                var logger = logAdapter.Logger(nameof(FeatureFlagTask) + " console logger");
 
                 if (loggerFactory != null)
                 {
