@@ -1,5 +1,5 @@
 /*
- * CsvUtil.cs
+ * CSV.cs
  * 
  * This class encapsulates building a csv file.
  */
@@ -61,7 +61,7 @@ namespace DORMETRO.Utilities.CSV
     public class CsvRow
     {
         private List<object> _fieldValues { get; set; }
-        private readonly string _seperator = ",";
+        private readonly string _separator = ",";
 
         public CsvRow(System.Globalization.CultureInfo culture)
         {
@@ -69,7 +69,7 @@ namespace DORMETRO.Utilities.CSV
 
             // if culture is Dutch
             if (culture.Name == "nl-NL")
-                _seperator = ";";
+                _separator = ";";
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace DORMETRO.Utilities.CSV
             {
                 escapedFieldValues.Add(Escape(val));
             }
-            return string.Join(_seperator, escapedFieldValues.ToArray());
+            return string.Join(_separator, escapedFieldValues.ToArray());
         }
 
         private string Escape(object value)
@@ -102,7 +102,7 @@ namespace DORMETRO.Utilities.CSV
                 escapedValue = escapedValue.Replace("\"", "\"\"");
             }
             // wrap value in quotes if needed
-            if (hasQuotes || escapedValue.Contains(_seperator) || escapedValue.Contains("\n") || escapedValue.StartsWith(" ") || escapedValue.EndsWith(" "))
+            if (hasQuotes || escapedValue.Contains(_separator) || escapedValue.Contains("\n") || escapedValue.StartsWith(" ") || escapedValue.EndsWith(" "))
             {
                 escapedValue = string.Format("{0}{1}{2}", "\"", escapedValue, "\"");
             }

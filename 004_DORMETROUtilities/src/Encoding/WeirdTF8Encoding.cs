@@ -95,8 +95,8 @@ namespace DORMETRO.Utilities.Encoding
         {
             foreach (var prop in GetStringProperties(obj))
             {
-                var encoded = Decode(prop.GetValue(obj, null));
-                prop.SetValue(obj, encoded, null);
+                var decoded = Decode(prop.GetValue(obj, null));
+                prop.SetValue(obj, decoded, null);
             }
         }
 
