@@ -26,11 +26,11 @@ namespace DORMETRO.QSB4WindowsDesktop
 {
 	public class QmsbApplication : DependencyObject
 	{
-		//
-		// Summary:
-		//     version number
+		/// <summary>
+		/// The version number.
+		/// </summary>
 		public static readonly String AppVersionShort = "6.1.64";
-		private ForbiddenProcessList fpl = new ForbiddenProcessList();
+		private ForbiddenProcessList forbiddenProcessList = new ForbiddenProcessList();
 		internal  readonly Log ApplicationLog = Log.ForSource("QmsbApplication");
 
 		private Log Log { get; } = Log.ForSource("App");
@@ -105,7 +105,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 			var runningBlacklistProcesses = Process.GetProcesses()
 				                               .Select( p => p.ProcessName.ToLower()).Unique()
 				                               .Sorted().ToList()
-				                               .Where( name => fpl.forbiddenProcesses.ContainsKey( name.ToLower()))
+				                               .Where( name => forbiddenProcessList.forbiddenProcesses.ContainsKey( name.ToLower()))
 			                                   .ToList();
 			IEnumerable<String> allRunningProcesses = null;
 
@@ -120,7 +120,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 			}
 
 			var namesOnly = allRunningProcesses
-				                .Select( name => fpl.forbiddenProcesses.ContainsKey( name.ToLower()) ? fpl.forbiddenProcesses[ name.ToLower()] : name)
+				                .Select( name => forbiddenProcessList.forbiddenProcesses.ContainsKey( name.ToLower()) ? forbiddenProcessList.forbiddenProcesses[ name.ToLower()] : name)
 				                .ToList();
 
 			if (allowTaskManager)
@@ -179,7 +179,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 				                      try 
 				                      {
 					                      var fileVersion = p.MainModule?.FileVersionInfo;
-					                      return fpl.forbiddenProcesses.Keys.Select(processName => processName + ".exe")
+					                      return forbiddenProcessList.forbiddenProcesses.Keys.Select(processName => processName + ".exe")
 					                         .Where( processName =>
 					                                 ContainsIgnoreCase(fileVersion.FileDescription, processName)  ||
 					                                 ContainsIgnoreCase(fileVersion.OriginalFilename, processName) ||
@@ -400,13 +400,13 @@ namespace DORMETRO.QSB4WindowsDesktop
 			var updatedUserAgent = $"Dorvorix Secure version QSWindowsDesktop/{AppVersionShort} " + userAgent;
 			headers.SetHeader("User-Agent", updatedUserAgent);
 
-			var headerExtension1 = DateTime.UtcNow.ToString("dd:MM:yyyy:HH:mm", CultureInfo.InvariantCulture);
+			var requestTime = DateTime.UtcNow.ToString("dd:MM:yyyy:HH:mm", CultureInfo.InvariantCulture);
 			headers.SetHeader("MSIE-Version", "9.13");
-			headers.SetHeader("Request-Time", headerExtension1);
+			headers.SetHeader("Request-Time", requestTime);
 			headers.SetHeader("urlAbsString", e.Request.Uri);
 			var uri = new Uri(e.Request.Uri);
-			var codeExtension = HmacSha256.Sign($"9.13{uri.PathAndQuery}{updatedUserAgent}{uri.Host}{headerExtension1}");
-			headers.SetHeader("QSB-SecurityCode", codeExtension);
+			var securityCode = HmacSha256.Sign($"9.13{uri.PathAndQuery}{updatedUserAgent}{uri.Host}{requestTime}");
+			headers.SetHeader("QSB-SecurityCode", securityCode);
 
 			ApplicationLog.LogInfo("Using security protocol V1. Sending custom headers.");
 			ApplicationLog.LogInfo("Setting request headers to:");
@@ -500,7 +500,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 		{
 			if (args.IsSuccess)
 			{
-				var webview = ((WebView2)sender);
+				var webview = (WebView2)sender;
 				webview.CoreWebView2.Settings.HiddenPdfToolbarItems = CoreWebView2PdfToolbarItems.Save | CoreWebView2PdfToolbarItems.Print | CoreWebView2PdfToolbarItems.SaveAs;
 			}
 		}
@@ -513,8 +513,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 		public Boolean IsQsbInFocus()
 		{
 			var fgWindow = GetForegroundWindow();
-			var wih = new WindowInteropHelper(MainWindow);
-			var mainWindowHandle = wih.Handle;
+			var mainWindowHandle = new WindowInteropHelper(MainWindow).Handle;
 			
 			return fgWindow == mainWindowHandle || IsAnySbWindowActive || MessageBoxWrapper.IsOpen;
 		}
@@ -577,13 +576,12 @@ namespace DORMETRO.QSB4WindowsDesktop
 				
 		private void DisplayAffinityCheck_Tick(object sender, EventArgs e)
 		{
-			var wih = new WindowInteropHelper(MainWindow);
-			var handle = wih.Handle;
+			var handle = new WindowInteropHelper(MainWindow).Handle;
 			var success = GetWindowDisplayAffinity(handle, out var affinity);
 			if (!success)
 				return;
 
-			if (affinity == 1)
+			if (affinity == WDA_MONITOR)
 				return;
 
 			ReportingService.Current.Enqueue(CommonEvents.DisplayAffinityChanged(affinity));

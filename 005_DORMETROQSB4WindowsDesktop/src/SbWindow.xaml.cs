@@ -63,7 +63,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 
         }
 
-        public async void Close()
+        public new async void Close()
         {
             AllowClose = true;
 
@@ -82,10 +82,7 @@ namespace DORMETRO.QSB4WindowsDesktop
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            var interopHelper = new WindowInteropHelper(this);
-            var windowHandle = interopHelper.Handle;
-
-            QmsbApplication.Instance.SetWindowDisplayAffinity(windowHandle);
+            QmsbApplication.Instance.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle);
         }
 
 

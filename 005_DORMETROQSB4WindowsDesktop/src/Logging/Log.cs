@@ -70,7 +70,7 @@ namespace DORMETRO.QSB4WindowsDesktop.Logging
             var dirInfo = GetLogFolder();
             Logging.LogInfo(new string('*', 80));
             Logging.LogInfo("Initializing logging. The application log file is located at " + LogFile.FullName);
-            Logging.LogInfo($"Cleaning up old logs. Keeping the most recent {7} days worth.");
+            Logging.LogInfo("Cleaning up old logs. Keeping the most recent 7 days worth.");
             var dateTimePidFileInfo = new SortedDictionary<DateTimePid, FileInfo>();
             // This process's own file was created by GetLogFile before this runs, so it is
             // normally in the set and is the newest entry.
